@@ -81,6 +81,7 @@ namespace SearchKPWL {
 		}
 
 		private void OnReceive(IAsyncResult ar) {
+			var armed = false;
 			try {
 				var ep = endPoint;
 				// EndReceive overwrites ep with the sender, leaving the field unchanged. The next
@@ -88,6 +89,7 @@ namespace SearchKPWL {
 				var data = client.EndReceive(ar, ref ep);
 				//次の受信をセット
 				client.BeginReceive(OnReceive, null);
+				armed = true;
 
 				SmartSensor sensor;
 				if (TryParse(data, out sensor)) {
@@ -98,13 +100,16 @@ namespace SearchKPWL {
 				//closeしているので何もしない
 			}
 			catch (Exception ex) {
-				// Any other error re-arms, so one bad receive does not stop listening. After Stop
-				// the disposed client ends the loop instead.
+				// Any other error re-arms unless the receive was already armed (an error in a
+				// handler), so one bad receive does not stop listening and only one receive is
+				// pending. After Stop the disposed client ends the loop instead.
 				Trace.WriteLine(string.Format(
 					"受信時に例外が発生しました。{0}{1}",
 					Environment.NewLine, ex));
 				//次の受信をセット
-				client.BeginReceive(OnReceive, null);
+				if (!armed) {
+					client.BeginReceive(OnReceive, null);
+				}
 			}
 		}
 

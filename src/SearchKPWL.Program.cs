@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace SearchKPWL {
 	static class Program {
-		static private SearchKPWL form = new SearchKPWL();
+		static private SearchKPWL form;
         static private Listener listener;
 
 		[STAThread]
@@ -22,6 +22,8 @@ namespace SearchKPWL {
 
 
 			Application.EnableVisualStyles();
+			// The form is made here, after EnableVisualStyles, so its controls get the visual styles.
+			form = new SearchKPWL();
 			Application.ThreadException += new ThreadExceptionEventHandler(OnThreadException);
 			listener = new Listener();
 			listener.SmartSensorDetected += OnSensorDetected;

@@ -15,6 +15,9 @@ namespace SearchKPWL {
 		private string IP = "";
 
 		private int TimeOut = 0;
+
+		// AddSensor and timer1_Tick both write the fields above, on two threads.
+		private readonly object sync = new object();
 		
 		
 		public  SearchKPWL() 	{
@@ -27,16 +30,19 @@ namespace SearchKPWL {
 		}
 
 		/// <summary>
-		/// Runs on the listener's receive thread, so it only sets fields and the timer copies them
-		/// to the controls. Only the first announcement opens the browser; later ones are ignored.
+		/// Runs on the listener's receive thread, so it only sets fields, under the lock that the
+		/// timer takes, and the timer copies them to the controls. Only the first announcement opens
+		/// the browser; later ones are ignored.
 		/// </summary>
 		public void  AddSensor(SmartSensor smartSensor) 	{
-			if (SearchDone == false )	{
-				SearchDone = true;
-				Result1 = "検出";
-				IP = smartSensor.IPAddress;
-				Result2 = "http://" + smartSensor.IPAddress + "/";
-				System.Diagnostics.Process.Start("http://" + IP + "/");
+			lock (sync) {
+				if (SearchDone == false )	{
+					SearchDone = true;
+					Result1 = "検出";
+					IP = smartSensor.IPAddress;
+					Result2 = "http://" + smartSensor.IPAddress + "/";
+					System.Diagnostics.Process.Start("http://" + IP + "/");
+				}
 			}
 		}
 
@@ -45,12 +51,14 @@ namespace SearchKPWL {
 		/// on the 16th empty tick, about 16 seconds in.
 		/// </summary>
 		private void  timer1_Tick(object sender, System.EventArgs e) 	{
-			if (Result2 == "") {
-				TimeOut++;
-				if (TimeOut > 15 )	{
-					Result1 = "未検出";
-					Result2 = "";
-					btnExit.Visible = true;
+			lock (sync) {
+				if (Result2 == "") {
+					TimeOut++;
+					if (TimeOut > 15 )	{
+						Result1 = "未検出";
+						Result2 = "";
+						btnExit.Visible = true;
+					}
 				}
 			}
 
