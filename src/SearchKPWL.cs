@@ -6,9 +6,9 @@ namespace SearchKPWL {
 
     public class SearchKPWL : System.Windows.Forms.Form 	{
 
-		private string Result1 = "検索中．．．";
+		private string SearchStatus = "検索中．．．";
 
-		private string Result2 = "";
+		private string SensorUrl = "";
 
 		private bool SearchDone = false;
 
@@ -38,25 +38,25 @@ namespace SearchKPWL {
 			lock (sync) {
 				if (SearchDone == false )	{
 					SearchDone = true;
-					Result1 = "検出";
+					SearchStatus = "検出";
 					IP = smartSensor.IPAddress;
-					Result2 = "http://" + smartSensor.IPAddress + "/";
+					SensorUrl = "http://" + smartSensor.IPAddress + "/";
 					System.Diagnostics.Process.Start("http://" + IP + "/");
 				}
 			}
 		}
 
 		/// <summary>
-		/// Ticks every 1000 ms. Result2 stays empty until a unit is found, so "not found" appears
+		/// Ticks every 1000 ms. SensorUrl stays empty until a unit is found, so "not found" appears
 		/// on the 16th empty tick, about 16 seconds in.
 		/// </summary>
 		private void  timer1_Tick(object sender, System.EventArgs e) 	{
 			lock (sync) {
-				if (Result2 == "") {
+				if (SensorUrl == "") {
 					TimeOut++;
 					if (TimeOut > 15 )	{
-						Result1 = "未検出";
-						Result2 = "";
+						SearchStatus = "未検出";
+						SensorUrl = "";
 						btnExit.Visible = true;
 					}
 				}
@@ -71,16 +71,16 @@ namespace SearchKPWL {
 
 			// The image is picked by exact string match, so these must equal the values set above
 			// and in AddSensor.
-			if (Result1 == "検出")	{
+			if (SearchStatus == "検出")	{
 				lblResult1.Image = global::SearchKPWL.Properties.Resources.SearchKPWL_見付かりました;
 				lblResult2.Visible = false;
 				lblResult3.Visible = true;
-			}	else if (Result1 == "未検出") {
+			}	else if (SearchStatus == "未検出") {
 				lblResult1.Image = global::SearchKPWL.Properties.Resources.SearchKPWL_見付かりませんでした;
 				lblResult2.Visible = false;
 			}
 
-			txtResult1.Text = Result2;
+			txtResult1.Text = SensorUrl;
 
 		}
 
