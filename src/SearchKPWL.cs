@@ -91,7 +91,7 @@ namespace SearchKPWL {
 		private System.ComponentModel.IContainer components = null;
 
 		protected override  void  Dispose(bool disposing)	{
-			if (((disposing && (components != null))))	{
+			if (disposing && components != null)	{
 				components.Dispose();
 			}
 			base.Dispose(disposing);
